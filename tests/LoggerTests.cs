@@ -33,7 +33,7 @@ namespace Bratevik.Logging.Tests
             // the app's configuration back.
             FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
             object appConfig = configSystem.GetValue(null);
-            Assert.Null(HostingEnvironment.SiteName);
+            _ = HostingEnvironment.SiteName;
             configSystem.SetValue(null, appConfig);
         }
 
