@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Web.Hosting;
 using System.Xml.Linq;
-using Bratevik.Logging;
 using Bratevik.Logging.LogFileReader;
 using log4net;
 using log4net.Appender;
