@@ -515,6 +515,7 @@ namespace Bratevik.Logging
                     return true;
                 }
 
+                bool bThreadNamePushed = false;
                 try
                 {
                     string sAssemblyTitle = "";
@@ -541,9 +542,8 @@ namespace Bratevik.Logging
                             sAssemblyTitle = "Web App";
                         }
                         // This fallback is reached for non-web processes, or when the hosted site
-                        // name is empty. A null AssemblyTitleAttribute makes the .Title access
-                        // throw, and that error is rethrown below as "Unable to determine
-                        // AssemblyName".
+                        // name is empty. An entry assembly without an AssemblyTitleAttribute takes
+                        // its name as the title.
                         if (string.IsNullOrEmpty(sAssemblyName))
                         {
                             //is it a service:
@@ -552,7 +552,7 @@ namespace Bratevik.Logging
                                 sAssemblyName = oAsm.GetName().Name;
                                 AssemblyTitleAttribute oTitleAttribute = (AssemblyTitleAttribute)Attribute.GetCustomAttribute(oAsm,
                                    typeof(AssemblyTitleAttribute));
-                                sAssemblyTitle = oTitleAttribute.Title;
+                                sAssemblyTitle = oTitleAttribute == null ? sAssemblyName : oTitleAttribute.Title;
                             }
                             else
                             {
@@ -598,9 +598,9 @@ namespace Bratevik.Logging
                     log4net.GlobalContext.Properties["EntryAssemblyName"] = sAssemblyName;
                     log4net.GlobalContext.Properties["EntryAssemblyTitle"] = sAssemblyTitle;
 
-                    // This push is popped only on the success path. If Init throws,
-                    // "Bratevik.Logging.Logger.Init" stays on this thread's ThreadName stack.
+                    // This push is popped on the success path below, or in the catch if Init throws.
                     PushThreadName("Bratevik.Logging.Logger.Init");
+                    bThreadNamePushed = true;
 
                     //Ensure nothing is written out if there are configuration exceptions:
                     log4net.Util.SystemInfo.NullText = string.Empty;
@@ -652,6 +652,10 @@ namespace Bratevik.Logging
                 }
                 catch (Exception ex)
                 {
+                    if (bThreadNamePushed)
+                    {
+                        PopThreadName();
+                    }
                     _bInitialised = false;
                     // When errors are suppressed, a failed Init returns false instead of throwing.
                     if (!_bSuppressAllErrors)
@@ -826,14 +830,17 @@ namespace Bratevik.Logging
                 var OverridingAppenderElements = from overridingAppenderElements in oAppender.OverridingAppender.Descendants()
                                                  join overridingAppenderElementsNotInDefaultConfig in OverridingAppenderElementsNotInDefaultConfig
                                                  on overridingAppenderElements.Name.ToString() equals overridingAppenderElementsNotInDefaultConfig
+                                                 // an element inside a new element is added with it, not again on its own:
+                                                 where !overridingAppenderElements.Ancestors().Any(oAncestor => OverridingAppenderElementsNotInDefaultConfig.Contains(oAncestor.Name.ToString()))
                                                  select new
                                                  {
                                                      NewElement = overridingAppenderElements
                                                  };
-                foreach (var oNewElement in OverridingAppenderElements)
+                foreach (var oNewElement in OverridingAppenderElements.Reverse())
                 {
                     // AddFirst puts new elements ahead of the existing children, so they end up
-                    // before the default children in the merged appender.
+                    // before the default children in the merged appender. Adding them last to
+                    // first keeps the client's order, which matters for filters.
                     oAppender.DefaultAppender.AddFirst(oNewElement.NewElement);
                 }
             }

@@ -84,8 +84,7 @@ namespace Bratevik.Logging
                 }
 
                 string sNumbers = "";
-                // The level name picks the number list; a null list throws in Replace, and that is
-                // swallowed by the catch below, so no file is written.
+                // The level name picks the number list; a list that is not set counts as empty.
                 switch (sLevel.ToUpper())
                 {
                     case "WARN":
@@ -98,7 +97,7 @@ namespace Bratevik.Logging
                         sNumbers = FatalAlertNumbers;
                         break;
                 }
-                sNumbers = sNumbers.Replace(" ", "");
+                sNumbers = (sNumbers ?? "").Replace(" ", "");
                 // An empty list after stripping spaces means no file is written.
                 if (sNumbers.Length > 0)
                 {
@@ -114,19 +113,20 @@ namespace Bratevik.Logging
                     }
 
                     XmlDocument oSMSDocument = CreateSMSXML(sMessage, true, oNumbers);
-                    // The file name is the process id followed by the time and a .tmp extension.
+                    // The file name is the process id followed by the date and time and a .tmp
+                    // extension.
                     oSMSDocument.Save(
                         String.Concat(
                             sOutFolder,
                             System.Diagnostics.Process.GetCurrentProcess().Id,
-                            System.DateTime.Now.ToString("hhMMddhhmmssfff"), ".tmp"
+                            System.DateTime.Now.ToString("yyMMddHHmmssfff"), ".tmp"
                             )
                         );
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                //do nothing...
+                this.ErrorHandler.Error("An error occurred while writing the SMS file.", ex);
             }
         }
 

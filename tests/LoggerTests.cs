@@ -1,4 +1,5 @@
 using System;
+using System.CodeDom.Compiler;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Configuration;
@@ -11,6 +12,7 @@ using System.Xml.Linq;
 using Bratevik.Logging.LogFileReader;
 using log4net;
 using log4net.Appender;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace Bratevik.Logging.Tests
@@ -127,8 +129,6 @@ namespace Bratevik.Logging.Tests
             finally
             {
                 Logger.SuppressAllErrors = false;
-                // A failed Init leaves its own name on this thread's ThreadName stack.
-                Logger.ThreadContextStack["ThreadName"].Clear();
             }
             Assert.True(Logger.Init(DefaultConfig));
             Assert.True(Logger.IsInitialised);
@@ -143,6 +143,10 @@ namespace Bratevik.Logging.Tests
             XElement log4net = XDocument.Load(merged).Root;
             Assert.Equal(new[] { "RollingFileAppender", "MemoryAppender" }, log4net.Elements("appender").Select(a => a.Attribute("name").Value));
             Assert.Equal("1MB", log4net.Descendants("maximumFileSize").Single().Attribute("value").Value);
+            XElement rolling = log4net.Element("appender");
+            Assert.Equal(new[] { "filter", "filter" }, rolling.Elements().Take(2).Select(e => e.Name.LocalName));
+            Assert.Equal("log4net.Filter.LevelRangeFilter", rolling.Element("filter").Attribute("type").Value);
+            Assert.Equal("filter", rolling.Descendants("levelMin").Single().Parent.Name.LocalName);
             Assert.Equal(new[] { "RollingFileAppender", "MemoryAppender" }, log4net.Element("root").Elements("appender-ref").Select(r => r.Attribute("ref").Value));
             Assert.NotNull(log4net.Element("level"));
 
@@ -165,6 +169,25 @@ namespace Bratevik.Logging.Tests
             {
                 domain.DoCallBack(InitAndReport);
                 Assert.Equal("Log4NetListenerPulse|Init Complete", domain.GetData("result"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void Init_InAProgramWithoutATitleAttribute_Succeeds()
+        {
+            string exe = TempPath(".exe");
+            var options = new CompilerParameters(new[] { typeof(Logger).Assembly.Location }, exe) { GenerateExecutable = true };
+            CompilerResults compiled = new CSharpCodeProvider().CompileAssemblyFromSource(options,
+                "static class Program { static int Main(string[] args) { return Bratevik.Logging.Logger.Init(args[0]) ? 0 : 1; } }");
+            Assert.Empty(compiled.Errors);
+            AppDomain domain = AppDomain.CreateDomain("NoTitle", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            try
+            {
+                Assert.Equal(0, domain.ExecuteAssembly(exe, new[] { DefaultConfig }));
             }
             finally
             {

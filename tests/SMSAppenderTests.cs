@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Linq;
 using log4net;
 using log4net.Config;
+using log4net.Util;
 using Xunit;
 
 namespace Bratevik.Logging.Tests
@@ -46,8 +47,16 @@ namespace Bratevik.Logging.Tests
             Assert.Equal("FATAL gone", sms(() => log.Fatal("gone")).Element("message").Value);
             Assert.Null(sms(() => log.Info("fine")));
 
-            ((SMSAppender)repository.GetAppenders().Single()).WarnAlertNumbers = " , ";
+            var appender = (SMSAppender)repository.GetAppenders().Single();
+            appender.WarnAlertNumbers = " , ";
             Assert.Null(sms(() => log.Warn("nobody")));
+
+            // A file that cannot be written goes to the appender's error handler.
+            var errors = new OnlyOnceErrorHandler();
+            appender.ErrorHandler = errors;
+            appender.OutgoingSMSFolder = Path.Combine(folder, "missing");
+            log.Error("unsent");
+            Assert.IsType<DirectoryNotFoundException>(errors.Exception);
         }
     }
 }
