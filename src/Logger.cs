@@ -784,12 +784,12 @@ namespace Bratevik.Logging
 
             // Pairs each appender in the default config with the client appender of the same name
             // attribute. An appender without a name attribute on either side makes the join throw.
-            var OverridingAppenders = from orginalLog4NetAppenders in oDefaultXmlConfigFile.Descendants("appender")
+            var OverridingAppenders = from originalLog4NetAppenders in oDefaultXmlConfigFile.Descendants("appender")
                                       join overridingLog4NetAppenders in oClientsXmlConfigFile.Descendants("appender")
-                                      on orginalLog4NetAppenders.Attribute("name").Value equals overridingLog4NetAppenders.Attribute("name").Value
+                                      on originalLog4NetAppenders.Attribute("name").Value equals overridingLog4NetAppenders.Attribute("name").Value
                                       select new
                                       {
-                                          DefaultAppender = orginalLog4NetAppenders,
+                                          DefaultAppender = originalLog4NetAppenders,
                                           OverridingAppender = overridingLog4NetAppenders,
                                       };
 
@@ -893,7 +893,7 @@ namespace Bratevik.Logging
             // They are removed below. Because client-only appenders were already added to the
             // default document, an unreferenced client-only appender is pruned too. For example,
             // if the default has A and B, and the client root refs only A, then B is dropped.
-            var oOverridingAppenders = oDefaultXmlConfigFile.Descendants("appender").Select(oAppender => oAppender.Attribute("name").Value).Except(oAllAppenderRefs.Select(oUsedAppender => oUsedAppender.Attribute("ref").Value)).ToList();
+            var oUnusedAppenderNames = oDefaultXmlConfigFile.Descendants("appender").Select(oAppender => oAppender.Attribute("name").Value).Except(oAllAppenderRefs.Select(oUsedAppender => oUsedAppender.Attribute("ref").Value)).ToList();
 
             var AppenderElements = from overridingAppenderElements in xmlLog4NetConfig.Elements("appender").Select(s => s)
                                    select overridingAppenderElements;
@@ -904,9 +904,9 @@ namespace Bratevik.Logging
             for (int i = iDec; i >= 0; i--)
             {
                 XElement oElement = AppenderElements.ElementAt(i);
-                foreach (var oNewVal in oOverridingAppenders)
+                foreach (var sUnusedAppenderName in oUnusedAppenderNames)
                 {
-                    if (oElement.Attribute("name").Value == oNewVal)
+                    if (oElement.Attribute("name").Value == sUnusedAppenderName)
                     {
                         oElement.Remove();
                         break;
