@@ -821,7 +821,7 @@ namespace Bratevik.Logging
                 {
                     // This writes the client value into the default element, so the default
                     // element's position and any sibling elements are kept.
-                    oVal.DefaultAppenderElement.SetAttributeValue("value", oVal.OverridingAppenderElement.Attribute("value").Value.ToString());
+                    oVal.DefaultAppenderElement.SetAttributeValue("value", oVal.OverridingAppenderElement.Attribute("value").Value);
                 }
 
                 //and now add any that are configured only in the custom settings:
@@ -846,11 +846,11 @@ namespace Bratevik.Logging
             }
 
             //the next thing we do is add any appenders that are defined only in the client config
-            var AppendersNotInOriginalConfig = oClientsXmlConfigFile.Descendants("appender").Select(oAppender => oAppender.Attribute("name").Value.ToString()).Except(oDefaultXmlConfigFile.Descendants("appender").Select(oDefaultAppender => oDefaultAppender.Attribute("name").Value.ToString()));
+            var AppendersNotInOriginalConfig = oClientsXmlConfigFile.Descendants("appender").Select(oAppender => oAppender.Attribute("name").Value).Except(oDefaultXmlConfigFile.Descendants("appender").Select(oDefaultAppender => oDefaultAppender.Attribute("name").Value));
 
             var NewAppenders = from newAppenders in oClientsXmlConfigFile.Descendants("appender")
                                join overridingAppendersNotInDefaultConfig in AppendersNotInOriginalConfig
-                               on newAppenders.Attribute("name").Value.ToString() equals overridingAppendersNotInDefaultConfig
+                               on newAppenders.Attribute("name").Value equals overridingAppendersNotInDefaultConfig
                                select new
                                {
                                    NewAppender = newAppenders
@@ -895,13 +895,11 @@ namespace Bratevik.Logging
             // if the default has A and B, and the client root refs only A, then B is dropped.
             var oUnusedAppenderNames = oDefaultXmlConfigFile.Descendants("appender").Select(oAppender => oAppender.Attribute("name").Value).Except(oAllAppenderRefs.Select(oUsedAppender => oUsedAppender.Attribute("ref").Value)).ToList();
 
-            var AppenderElements = from overridingAppenderElements in xmlLog4NetConfig.Elements("appender").Select(s => s)
-                                   select overridingAppenderElements;
+            var AppenderElements = xmlLog4NetConfig.Elements("appender");
 
 
             //remove any deliberately unused appenders:
-            int iDec = (AppenderElements.Count() - 1);
-            for (int i = iDec; i >= 0; i--)
+            for (int i = AppenderElements.Count() - 1; i >= 0; i--)
             {
                 XElement oElement = AppenderElements.ElementAt(i);
                 foreach (var sUnusedAppenderName in oUnusedAppenderNames)
