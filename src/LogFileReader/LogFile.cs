@@ -56,7 +56,7 @@ namespace Bratevik.Logging.LogFileReader
 
         public void LoadLogEntries(string sKey)
         {
-            string _sTemp = "";
+            string _sLine = "";
             try
             {
                 string _sText = "";
@@ -93,17 +93,17 @@ namespace Bratevik.Logging.LogFileReader
                 // Walks backwards so the newest lines come first.
                 for (int _ii = _lines.Length - 1; _ii >= 0; _ii--)
                 {
-                    _sTemp = _lines[_ii];
-                    if (_sTemp.Length > 0)
+                    _sLine = _lines[_ii];
+                    if (_sLine.Length > 0)
                     {
-                        if (sKey.Length == 0 || _sTemp.Contains(sKey))
+                        if (sKey.Length == 0 || _sLine.Contains(sKey))
                         {
                             try
                             {
                                 // Thread is the first bracketed text, brackets included.
-                                _sThread = _sTemp.Substring(_sTemp.IndexOf("["));
+                                _sThread = _sLine.Substring(_sLine.IndexOf("["));
                                 _sThread = _sThread.Substring(0, _sThread.IndexOf("]") + 1);
-                                _sMessage = _sTemp.Substring(_sTemp.IndexOf("] -") + "] -".Length).Trim();
+                                _sMessage = _sLine.Substring(_sLine.IndexOf("] -") + "] -".Length).Trim();
                                 // Fixed columns: year 0-3, month 5-6, day 8-9, hour 11-12, minute
                                 // 14-15, second 17-18, ms 20-22, and a six-character level from
                                 // 24. The separators are never checked, and the time is marked UTC
@@ -111,15 +111,15 @@ namespace Bratevik.Logging.LogFileReader
                                 // dropped by the catch below.
                                 _oLogEntry = new LogEntry(
                                     new DateTime(
-                                        Convert.ToInt32(_sTemp.Substring(0, 4)),
-                                        Convert.ToInt32(_sTemp.Substring(5, 2)),
-                                        Convert.ToInt32(_sTemp.Substring(8, 2)),
-                                        Convert.ToInt32(_sTemp.Substring(11, 2)),
-                                        Convert.ToInt32(_sTemp.Substring(14, 2)),
-                                        Convert.ToInt32(_sTemp.Substring(17, 2)),
-                                        Convert.ToInt32(_sTemp.Substring(20, 3)),
+                                        Convert.ToInt32(_sLine.Substring(0, 4)),
+                                        Convert.ToInt32(_sLine.Substring(5, 2)),
+                                        Convert.ToInt32(_sLine.Substring(8, 2)),
+                                        Convert.ToInt32(_sLine.Substring(11, 2)),
+                                        Convert.ToInt32(_sLine.Substring(14, 2)),
+                                        Convert.ToInt32(_sLine.Substring(17, 2)),
+                                        Convert.ToInt32(_sLine.Substring(20, 3)),
                                         DateTimeKind.Utc),
-                                    _sTemp.Substring(24, 6), // Level
+                                    _sLine.Substring(24, 6), // Level
                                     _sMessage, // Message
                                     _sThread, // ThreadInfo
                                     sKey
@@ -137,7 +137,7 @@ namespace Bratevik.Logging.LogFileReader
             catch (Exception oException)
             {
                 // Catch all to prevent log viewer from crashing
-                _oLines.Add(new LogEntry(DateTime.UtcNow, "FATAL", "Unable to parse logfile entry: " + _sTemp + " " + oException.Message, "N/A", "Error"));
+                _oLines.Add(new LogEntry(DateTime.UtcNow, "FATAL", "Unable to parse logfile entry: " + _sLine + " " + oException.Message, "N/A", "Error"));
             }
         }
     }
